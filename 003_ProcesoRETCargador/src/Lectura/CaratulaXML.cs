@@ -6,7 +6,6 @@ using System.Configuration;
 using DocumentosC;
 using System.Xml;
 using Alpha.EnviarPdf;
-using ProcesoRETCargador.Procesos;
 
 
 namespace ProcesoRETCargador.Lectura
@@ -44,10 +43,10 @@ namespace ProcesoRETCargador.Lectura
 
             // Existing cover rows are deleted only when the persistence layer says this
             // declaration should be processed. Otherwise the file is skipped untouched.
-            if (Procesos.Persistencia.getInstancia.ProcesarCaratula(IDN_DESPACHO, ConnectionString))
+            if (Persistencia.getInstancia.ProcesarCaratula(IDN_DESPACHO, ConnectionString))
             {
 				
-                Procesos.Persistencia.getInstancia.BorrarCaratula(IDN_DESPACHO, ConnectionString);
+                Persistencia.getInstancia.BorrarCaratula(IDN_DESPACHO, ConnectionString);
 				
                 ProcesarNodo(
                 Archivo.ObtenerNodo("DESPACHO_CARATULA/CARATULA"),

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml;
-using ProcesoRETCargador.Procesos;
 
 namespace ProcesoRETCargador.Lectura
 {
@@ -37,12 +36,12 @@ namespace ProcesoRETCargador.Lectura
             string IDN_DESPACHO = NombreArchivo.Substring(1, NombreArchivo.Length -1);
 
 
-            if (Procesos.Persistencia.getInstancia.ProcesarItem(IDN_DESPACHO, ConnectionString))
+            if (Persistencia.getInstancia.ProcesarItem(IDN_DESPACHO, ConnectionString))
             {
                 // Antes de limpiar verificando que este la caratula . 
                 if (Estructura.getInstancia.ExisteCaratula(IDN_DESPACHO, ConnectionString))
                 {
-                    Procesos.Persistencia.getInstancia.BorrarItems(IDN_DESPACHO, ConnectionString);
+                    Persistencia.getInstancia.BorrarItems(IDN_DESPACHO, ConnectionString);
 
 
                     ProcesarNodo(
@@ -50,7 +49,7 @@ namespace ProcesoRETCargador.Lectura
                         Ruta, ConnectionString, NombreArchivo.Substring(1, NombreArchivo.Length - 1), "");
 
                     // Marks the cover complete only after all item rows have been inserted.
-                    Procesos.Persistencia.getInstancia.ActualizarEstadoCompletoCaratula(IDN_DESPACHO, ConnectionString);
+                    Persistencia.getInstancia.ActualizarEstadoCompletoCaratula(IDN_DESPACHO, ConnectionString);
                     return true;    
                 }
                 else
