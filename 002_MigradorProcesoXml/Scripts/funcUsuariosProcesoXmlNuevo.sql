@@ -1,0 +1,3 @@
+-- Funciones de usuario: las vistas y los procedimientos de esta versión no usan ninguna.
+USE PROCESOXML_NUEVO
+GO

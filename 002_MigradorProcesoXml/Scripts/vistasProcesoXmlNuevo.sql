@@ -1,0 +1,19 @@
+-- Vistas; las mismas que 003_ProcesoRETCargador/Vistas.
+USE PROCESOXML_NUEVO
+GO
+CREATE VIEW [dbo].[VistaCaratulas]
+AS
+SELECT c.DESPACHO, c.CUIT_DESPACHANTE, c.CUIT_IMPO_EXPO, c.NOMBRE_IMPO_EXPO, c.HostNameUserName, c.Estado, c.FechaCarga
+FROM dbo.CARATULA_CARATULA c
+GO
+CREATE VIEW [dbo].[VistaItems]
+AS
+SELECT i.IDN_DESPACHO, i.NRO_ITEM, c.CUIT_IMPO_EXPO, c.Estado
+FROM dbo.ITEMS_ARTICULOS i
+INNER JOIN dbo.CARATULA_CARATULA c ON c.DESPACHO = i.IDN_DESPACHO
+GO
+CREATE VIEW [dbo].[VistaMovimientosEstados]
+AS
+SELECT m.NROOFICIALIZACION, m.ESTADODJAI, m.CANAL, m.fechaoficializado, m.IDARCHIVOORIGEN
+FROM dbo.MovimientoEstadosDJAI m
+GO

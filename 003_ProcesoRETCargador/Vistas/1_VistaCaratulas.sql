@@ -1,0 +1,4 @@
+CREATE VIEW [dbo].[VistaCaratulas]
+AS
+SELECT c.DESPACHO, c.CUIT_DESPACHANTE, c.CUIT_IMPO_EXPO, c.NOMBRE_IMPO_EXPO, c.HostNameUserName, c.Estado, c.FechaCarga
+FROM dbo.CARATULA_CARATULA c
