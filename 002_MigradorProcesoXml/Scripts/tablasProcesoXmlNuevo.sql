@@ -1,4 +1,5 @@
--- Tablas que 003 lee o actualiza antes de crear las suyas.
+-- Tablas que 003 lee o actualiza antes de crear las suyas; ITEMS_SUBITEMS ya con IDN_ITEM, que
+-- Estructura.CrearClavePrimaria indexa al chequear la tabla.
 USE PROCESOXML_NUEVO
 GO
 CREATE TABLE [dbo].[CARATULA_CARATULA] (
@@ -16,6 +17,14 @@ CREATE TABLE [dbo].[ITEMS_ARTICULOS] (
     [ID] int NOT NULL IDENTITY(1,1),
     [IDN_DESPACHO] nvarchar(200),
     [NRO_ITEM] nvarchar(200),
+    [FechaCarga] datetime
+);
+
+CREATE TABLE [dbo].[ITEMS_SUBITEMS] (
+    [ID] int NOT NULL IDENTITY(1,1),
+    [IDN_DESPACHO] nvarchar(200),
+    [IDN_ITEM] nvarchar(20),
+    [NRO_SUBITEM] nvarchar(200),
     [FechaCarga] datetime
 );
 
