@@ -85,7 +85,7 @@ namespace ServidorSql
                 case "SYS_INDEXES":
                     foreach (object[] t in tablas.Where(t => (string)t[1] == "table"))
                     {
-                        long id = ((string)t[0]).ToUpperInvariant().GetDeterministicHashCode();
+                        long id = ((string)t[0]).ToUpperInvariant().CodigoEstable();
                         string clave = motor.ClavePrimaria(s, esquema, (string)t[0]);
                         filas.Add(clave != null ? new object[] { id, clave, 1L, 1L, "CLUSTERED", 1L, 1L } : new object[] { id, null, 0L, 0L, "HEAP", 0L, 0L });
                         long numero = 2;

@@ -117,7 +117,7 @@ namespace ServidorSql
             {
                 SqliteConnection c = new SqliteConnection("Data Source=" + Ruta(s.Base) + ";Pooling=False");
                 c.Open();
-                c.CreateFunction<string, long?>("DB_ID", nombre => nombre != null && ExisteBase(nombre) ? nombre.ToUpperInvariant().GetDeterministicHashCode() % 30000 + 5L : (long?)null);
+                c.CreateFunction<string, long?>("DB_ID", nombre => nombre != null && ExisteBase(nombre) ? nombre.ToUpperInvariant().CodigoEstable() % 30000 + 5L : (long?)null);
                 c.CreateFunction<string, long?>("OBJECT_ID", nombre => nombre == null ? (long?)null : IdObjeto(Traductor.Objeto(nombre)));
                 s.Conexion = c;
                 Ejecutar(s, "PRAGMA legacy_alter_table=ON");
@@ -127,7 +127,7 @@ namespace ServidorSql
 
         private static long IdObjeto(string nombre)
         {
-            return nombre.ToUpperInvariant().GetDeterministicHashCode();
+            return nombre.ToUpperInvariant().CodigoEstable();
         }
 
         public void Comenzar(Sesion s)
@@ -380,6 +380,8 @@ namespace ServidorSql
             string mensaje = e.SqliteErrorCode == 1 || e.SqliteErrorCode == 19 ? e.Message.Substring(e.Message.IndexOf('\'') + 1).TrimEnd('.', '\'') : e.Message;
             if ((m = Regex.Match(mensaje, @"no such table: (?:\w+\.)?(.+)")).Success)
                 return new ErrorSql(208, "Invalid object name '" + m.Groups[1].Value + "'.");
+            if ((m = Regex.Match(mensaje, @"no such view: (?:\w+\.)?(.+)")).Success)
+                return new ErrorSql(3701, "Cannot drop the view '" + m.Groups[1].Value + "', because it does not exist or you do not have permission.", 11);
             if ((m = Regex.Match(mensaje, @"no such column: (.+)")).Success)
                 return new ErrorSql(207, "Invalid column name '" + m.Groups[1].Value + "'.");
             if ((m = Regex.Match(mensaje, @"UNIQUE constraint failed: (\w+)\.")).Success)
@@ -836,12 +838,12 @@ namespace ServidorSql
         }
     }
 
-    public static class Hash
+    public static class Textos
     {
         /// <summary>
         /// Un hash que no cambia entre ejecuciones (string.GetHashCode sí cambia).
         /// </summary>
-        public static int GetDeterministicHashCode(this string texto)
+        public static int CodigoEstable(this string texto)
         {
             unchecked
             {
