@@ -30,10 +30,10 @@ namespace ServidorSql
                 throw new ErrorSql(208, "Invalid object name '" + vista.Replace("_", ".") + "'.");
             }
             string tabla = "temp." + Traductor.Delimitar("cat$" + esquema + "$" + vista);
-            motor.Correr(s, "DROP TABLE IF EXISTS " + tabla);
-            motor.Correr(s, "CREATE TABLE " + tabla + " (" + string.Format(Vistas[vista], Texto) + ")");
+            motor.Ejecutar(s, "DROP TABLE IF EXISTS " + tabla);
+            motor.Ejecutar(s, "CREATE TABLE " + tabla + " (" + string.Format(Vistas[vista], Texto) + ")");
             List<object[]> filas = new List<object[]>();
-            List<object[]> tablas = motor.Consultar(s, "SELECT name, type FROM " + Traductor.Delimitar(esquema) + ".sqlite_master WHERE type IN ('table', 'view') AND name NOT LIKE 'sqlite!_%' ESCAPE '!' AND name NOT LIKE '!_!_%' ESCAPE '!' AND name NOT LIKE '%$nueva' ORDER BY name");
+            List<object[]> tablas = motor.Filas(s, "SELECT name, type FROM " + Traductor.Delimitar(esquema) + ".sqlite_master WHERE type IN ('table', 'view') AND name NOT LIKE 'sqlite!_%' ESCAPE '!' AND name NOT LIKE '!_!_%' ESCAPE '!' AND name NOT LIKE '%$nueva' ORDER BY name");
             switch (vista)
             {
                 case "INFORMATION_SCHEMA_TABLES":
@@ -42,7 +42,7 @@ namespace ServidorSql
                 case "INFORMATION_SCHEMA_COLUMNS":
                     foreach (object[] t in tablas)
                     {
-                        foreach (object[] c in motor.Consultar(s, "SELECT cid, name, type, \"notnull\" FROM pragma_table_info(" + Literal(t[0]) + ", " + Literal(esquema) + ")"))
+                        foreach (object[] c in motor.Filas(s, "SELECT cid, name, type, \"notnull\" FROM pragma_table_info(" + Literal(t[0]) + ", " + Literal(esquema) + ")"))
                         {
                             Match m = Regex.Match((string)c[2], @"^\s*(\w+)\s*(?:\(\s*(-?\d+)\s*(?:,\s*(\d+)\s*)?\))?", RegexOptions.IgnoreCase);
                             string tipo = m.Groups[1].Value.ToLower();
@@ -89,7 +89,7 @@ namespace ServidorSql
                         string clave = motor.ClavePrimaria(s, esquema, (string)t[0]);
                         filas.Add(clave != null ? new object[] { id, clave, 1L, 1L, "CLUSTERED", 1L, 1L } : new object[] { id, null, 0L, 0L, "HEAP", 0L, 0L });
                         long numero = 2;
-                        foreach (object[] i in motor.Consultar(s, "SELECT name, \"unique\" FROM pragma_index_list(" + Literal(t[0]) + ", " + Literal(esquema) + ") WHERE origin = 'c'"))
+                        foreach (object[] i in motor.Filas(s, "SELECT name, \"unique\" FROM pragma_index_list(" + Literal(t[0]) + ", " + Literal(esquema) + ") WHERE origin = 'c'"))
                         {
                             string nombre = (string)i[0];
                             filas.Add(new object[] { id, nombre.Substring(nombre.IndexOf('$') + 1), numero++, 2L, "NONCLUSTERED", i[1], 0L });
@@ -104,7 +104,7 @@ namespace ServidorSql
                 {
                     valores["@v" + i] = fila[i];
                 }
-                motor.Correr(s, "INSERT INTO " + tabla + " VALUES (" + string.Join(",", valores.Keys) + ")", valores);
+                motor.Ejecutar(s, "INSERT INTO " + tabla + " VALUES (" + string.Join(",", valores.Keys) + ")", valores);
             }
             return tabla;
         }

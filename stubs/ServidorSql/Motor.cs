@@ -183,7 +183,7 @@ namespace ServidorSql
             }
         }
 
-        private int Ejecutar(Sesion s, string sql, IDictionary<string, object> variables = null)
+        public int Ejecutar(Sesion s, string sql, IDictionary<string, object> variables = null)
         {
             using (SqliteCommand k = Comando(s, sql, variables))
             {
@@ -200,7 +200,7 @@ namespace ServidorSql
             }
         }
 
-        private List<object[]> Filas(Sesion s, string sql)
+        public List<object[]> Filas(Sesion s, string sql)
         {
             List<object[]> filas = new List<object[]>();
             using (SqliteCommand k = Comando(s, sql))
@@ -826,16 +826,6 @@ namespace ServidorSql
         }
 
         #endregion
-
-        public List<object[]> Consultar(Sesion s, string sql)
-        {
-            return Filas(s, sql);
-        }
-
-        public void Correr(Sesion s, string sql, IDictionary<string, object> variables = null)
-        {
-            Ejecutar(s, sql, variables);
-        }
     }
 
     public static class Textos
