@@ -812,7 +812,7 @@ namespace ProcesoRETCargador
                         command.Parameters.AddWithValue("@Despacho", nroDespacho);
                         // The timestamp is written as a 14-digit string built from the current
                         // local time.
-                        command.Parameters.AddWithValue("@Timestamp", DateTime.Now.ToString("yyyyMMddhhmmss"));
+                        command.Parameters.AddWithValue("@Timestamp", DateTime.Now.ToString("yyyyMMddHHmmss"));
                         command.ExecuteNonQuery();
                     }
 

@@ -5,8 +5,8 @@ using System.Data.SqlClient;
 namespace ProcesoRETCargador
 {
     /// <summary>
-    /// Wraps a single open connection and a single command that are reused across calls. Parameters
-    /// are never cleared, so they build up over the life of the instance.
+    /// Wraps a single open connection and a single command that are reused across calls. Setting
+    /// CommandText starts a new statement and clears the parameters of the previous one.
     /// </summary>
     public class SqlManager : IDisposable
     {
@@ -25,6 +25,7 @@ namespace ProcesoRETCargador
             set
             {
                 comando.CommandText = value;
+                comando.Parameters.Clear();
             }
         }
 
@@ -45,14 +46,22 @@ namespace ProcesoRETCargador
         #region Constructor
 
         /// <summary>
-        /// The connection is opened straight away. If Open throws, the connection has already been
-        /// created but is never disposed.
+        /// The connection is opened straight away. If Open throws, the command and the connection
+        /// are disposed before the exception goes on.
         /// </summary>
         public SqlManager(string connectionString)
         {
             conexion = new SqlConnection(connectionString);
             comando = conexion.CreateCommand();
-            conexion.Open();
+            try
+            {
+                conexion.Open();
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         #endregion
@@ -61,7 +70,7 @@ namespace ProcesoRETCargador
 
         /// <summary>
         /// The "@" prefix is added here, so callers pass the bare name. Adding the same name twice
-        /// leaves both parameters on the command.
+        /// for one statement leaves both parameters on the command.
         /// </summary>
         public void AgregarParametro(string nombre, object objeto)
         {
@@ -102,9 +111,8 @@ namespace ProcesoRETCargador
         #region Output
 
         /// <summary>
-        /// The output parameter is added to the command on every call. Calling this twice with the
-        /// same name leaves a duplicate parameter behind. A DBNull result cannot be cast to a value
-        /// type T and throws InvalidCastException.
+        /// The output parameter replaces one of the same name left by an earlier call. A DBNull
+        /// result is returned as the default value of T.
         /// </summary>
         public T EjecutarNonQueryConOutput<T>(string nombreOutput, SqlDbType tipoOutput, int tamañoOutput)
         {
@@ -114,9 +122,13 @@ namespace ProcesoRETCargador
             }
             SqlParameter parametroOutput = new SqlParameter("@" + nombreOutput, tipoOutput)
             { Direction = ParameterDirection.Output, Size = tamañoOutput };
+            if (comando.Parameters.Contains(parametroOutput.ParameterName))
+            {
+                comando.Parameters.RemoveAt(parametroOutput.ParameterName);
+            }
             comando.Parameters.Add(parametroOutput);
             comando.ExecuteNonQuery();
-            return (T)parametroOutput.Value;
+            return parametroOutput.Value == DBNull.Value ? default(T) : (T)parametroOutput.Value;
         }
 
         #endregion

@@ -52,7 +52,7 @@ namespace ProcesoRETMain
 	                Alpha.DamNet.DatosConexionNet datos = dmLib.getDatosConexion("HISTORIAL");
 	                ConnectionString = datos.ConnectionStringNet;                
 	                ProcesoRETCargador.Persistencia.getInstancia.Inicializar(ConnectionString);
-	                Alpha.Util.Log.Logger.Info(ConnectionString);    
+	                Alpha.Util.Log.Logger.Info(new System.Data.SqlClient.SqlConnectionStringBuilder(ConnectionString) { Password = "*****" }.ConnectionString);    
 						
 					// From this point the log path name switches to ProcesoRETServicio.
 					// pathArchivoLog is not read anywhere in this file.
@@ -139,13 +139,14 @@ namespace ProcesoRETMain
                     {
                         try
                         {
+                            inicioLectura = DateTime.Now;
                             Alpha.Util.Log.Logger.Info("Leyendo archivo " + fArchivo.FullName);
                             bool procesado = false;
                             bool descartado = false;
                             switch (fArchivo.Extension.ToUpper())
                             {
                                 case ".RET":
-                                    ProcesarArchivoRet(ref procesado, fArchivo, ConnectionString);
+                                    ProcesarArchivoRet(ref procesado, ref descartado, fArchivo, ConnectionString);
                                     break;
                                 case ".SIMUP":
                                     ProcesarArchivoSimUp(ref procesado, ref descartado, fArchivo, dirDescartados, ConnectionString);
@@ -173,20 +174,19 @@ namespace ProcesoRETMain
                                     // "-".
                                     hashAcumulado = GetHash(fArchivo.FullName);
                                     //backup
-                                    fArchivo.CopyTo(Path.Combine(RutaCarpetaBackup, fArchivo.Name));
+                                    fArchivo.CopyTo(Path.Combine(RutaCarpetaBackup, fArchivo.Name), true);
                                     if (!string.IsNullOrEmpty(RutaCarpetaBackup2))
                                     {
-                                        fArchivo.CopyTo(Path.Combine(RutaCarpetaBackup2, fArchivo.Name));
+                                        fArchivo.CopyTo(Path.Combine(RutaCarpetaBackup2, fArchivo.Name), true);
                                     }
                                     
                                     //fin backup
                                     fArchivo.MoveTo(Path.Combine(dirProcesados.FullName, fArchivo.Name + "-" + hashAcumulado));
                                 }
                                 DateTime finLeido = DateTime.Now;
-                                // inicioLectura is set once before the folder loop, so the time
-                                // logged is the time elapsed since the scan started, not the time
-                                // spent on this file. For example, a file finished 90 s into the
-                                // run logs 1.5 minutes and 90 seconds.
+                                // inicioLectura is set when the file is read, so the time logged
+                                // is the time spent on this file. For example, a file that took
+                                // 90 s logs 1.5 minutes and 90 seconds.
                                 TimeSpan diffLeido = (finLeido - inicioLectura);
                                 // Length is logged in both MB and KB. For example, 2,097,152 bytes
                                 // logs 2 MB and 2048 KB.
@@ -203,12 +203,19 @@ namespace ProcesoRETMain
                         catch (Exception ex)
                         {
                             // The move is skipped when Errores already holds a file of that name,
-                            // so the file stays in the monitored folder and is retried on the next
-                            // run. This catch also runs for failures that happen after the move to
-                            // Procesados, in which case fArchivo already points into Procesados.
+                            // or fails while the file is locked by its writer, so the file stays in
+                            // the monitored folder and is retried on the next run. This catch also
+                            // runs for failures that happen after the move to Procesados, in which
+                            // case fArchivo already points into Procesados.
                             if (!File.Exists(Path.Combine(dirErrores.FullName, fArchivo.Name)))
                             {
-                                fArchivo.MoveTo(Path.Combine(dirErrores.FullName, fArchivo.Name));
+                                try
+                                {
+                                    fArchivo.MoveTo(Path.Combine(dirErrores.FullName, fArchivo.Name));
+                                }
+                                catch (IOException)
+                                {
+                                }
                             }
 
                             // The hash is taken after the move attempt, so FullName is the file's
@@ -375,7 +382,7 @@ namespace ProcesoRETMain
                 Descartado = true;
             }
         }
-        private static void ProcesarArchivoRet(ref bool Procesado, FileInfo Archivo, string ConnectionString)
+        private static void ProcesarArchivoRet(ref bool Procesado, ref bool Descartado, FileInfo Archivo, string ConnectionString)
         {
             string tipoArchivo = Archivo.Name.ToUpper().Substring(0, 1);
             string numeroDestinacionFromFile = Archivo.Name.ToUpper().Substring(1, 16);
@@ -388,9 +395,17 @@ namespace ProcesoRETMain
                 }
                 else if (tipoArchivo == "I")
                 {
-                    ProcesoRETCargador.Lectura.ItemXML.getInstancia.ProcesarArchivo(Archivo.FullName, ConnectionString);
-                    Procesado = true;
+                    // Without its caratula the file stays in the folder for the next run.
+                    Procesado = ProcesoRETCargador.Lectura.ItemXML.getInstancia.ProcesarArchivo(Archivo.FullName, ConnectionString);
                 }
+                else
+                {
+                    Descartado = true;
+                }
+            }
+            else
+            {
+                Descartado = true;
             }
         }
     }

@@ -252,7 +252,10 @@ namespace ServidorSql
                 {
                     for (int i = 2; i < parametros.Count; i++)
                     {
-                        argumentos.TryAdd(parametros[i].Nombre, parametros[i].Valor);
+                        if (!argumentos.TryAdd(parametros[i].Nombre, parametros[i].Valor))
+                        {
+                            throw new ErrorSql(134, "The variable name '" + parametros[i].Nombre + "' has already been declared. Variable names must be unique within a query batch or stored procedure.", 15);
+                        }
                     }
                     motor.EjecutarLote(sesion, (string)parametros[0].Valor, argumentos, resp, 0xFF);
                 }
@@ -260,7 +263,10 @@ namespace ServidorSql
                 {
                     foreach (Parametro p in parametros)
                     {
-                        argumentos.TryAdd(p.Nombre, p.Valor);
+                        if (!argumentos.TryAdd(p.Nombre, p.Valor))
+                        {
+                            throw new ErrorSql(8143, "Parameter '" + p.Nombre + "' was supplied multiple times.");
+                        }
                     }
                     motor.LlamarProcedimiento(sesion, Traductor.Objeto(procedimiento), argumentos, resp);
                 }

@@ -24,6 +24,7 @@ namespace ProcesoRET.Tests
                 "<DESPACHO_CARATULA>",
                 "  <CARATULA DESPACHO=\"" + Numero + "\" CUIT_IMPO_EXPO=\"30222222223\" TIPO_IMPO_EXPO=\"I\" NOMBRE_IMPO_EXPO=\"" + Nombre + "\" FECHA_OFICIALIZACION=\"05/03/2021\" MONTO_FOB=\"1500,50\">",
                 "    <LIQUIDACIONES>",
+                "      <!-- conceptos liquidados -->",
                 "      <LIQUIDACION NRO_LINEA=\"1\" CONCEPTO=\"DI\" MONTO_CONCEPTO=\"100,25\"/>",
                 "      <LIQUIDACION NRO_LINEA=\"2\" CONCEPTO=\"TE\" MONTO_CONCEPTO=\"20\"/>",
                 "    </LIQUIDACIONES>",
@@ -141,13 +142,15 @@ namespace ProcesoRET.Tests
                 cargador.Archivo("I" + Despacho + ".RET",
                     "<DESPACHO_ITEMS>",
                     "  <ITEM NRO_ITEM=\"1\" POSICION=\"8471.30.00\" CANTIDAD_DECLARADA=\"10\">",
-                    "    <SUBITEMS><SUBITEM NRO_SUBITEM=\"1\" PRECIO_UNITARIO=\"12,5\"/></SUBITEMS>",
+                    "    <SUBITEMS><!-- un subitem --><SUBITEM NRO_SUBITEM=\"1\" PRECIO_UNITARIO=\"12,5\"/></SUBITEMS>",
                     "  </ITEM>",
                     "  <ITEM NRO_ITEM=\"2\" POSICION=\"8471.41.00\" CANTIDAD_DECLARADA=\"3\"/>",
                     "</DESPACHO_ITEMS>");
+                string sinCaratula = cargador.Archivo("I21001IC04000999X.RET", "<DESPACHO_ITEMS><ITEM NRO_ITEM=\"1\"/></DESPACHO_ITEMS>");
 
                 cargador.Correr();
 
+                Assert.True(File.Exists(sinCaratula));
                 Assert.Equal(2, cargador.Escalar("SELECT COUNT(*) FROM ITEMS_ARTICULOS WHERE IDN_DESPACHO = '" + Despacho + "'"));
                 Assert.Equal("1", cargador.Escalar("SELECT IDN_ITEM FROM ITEMS_SUBITEMS WHERE IDN_DESPACHO = '" + Despacho + "'"));
                 Assert.Equal(12.5m, cargador.Escalar("SELECT PRECIO_UNITARIO FROM ITEMS_SUBITEMS"));
@@ -214,8 +217,9 @@ namespace ProcesoRET.Tests
                 string hash = Alpha.Util.Cryptography.getHashCodeSHA1FromFullPath(bueno);
                 cargador.Archivo("NOESNUMERO.USUARIO", "PC01");
                 cargador.Archivo("400.ESTADO", Despacho + "\tofic\tR");
+                File.WriteAllText(Path.Combine(cargador.Backup, "200.VENCIMIENTO"), "de una pasada anterior");
 
-                cargador.Correr();
+                Assert.DoesNotContain("Password=prueba", cargador.Correr());
 
                 Assert.True(File.Exists(Path.Combine(cargador.Backup, "200.VENCIMIENTO")));
                 Assert.True(File.Exists(Path.Combine(cargador.Entrada, "Procesados", "200.VENCIMIENTO-" + hash)));
@@ -295,6 +299,17 @@ namespace ProcesoRET.Tests
                 cargador.Escalar("CREATE NONCLUSTERED INDEX [IX_DESPACHO] ON [CARATULA_CARATULA] ([DESPACHO])");
                 cargador.Correr();
                 Assert.Equal(1, cargador.Escalar("SELECT COUNT(*) FROM sys.indexes WHERE name = 'IX_DESPACHO'"));
+
+                // La salida del procedimiento se pide dos veces con el mismo comando, y puede volver nula.
+                using (SqlManager sql = new SqlManager(conexion))
+                {
+                    sql.CommandText = "VersionBD";
+                    sql.CommandType = System.Data.CommandType.StoredProcedure;
+                    sql.EjecutarNonQueryConOutput<string>("Version", System.Data.SqlDbType.VarChar, 25);
+                    Assert.Equal("3.00", sql.EjecutarNonQueryConOutput<string>("Version", System.Data.SqlDbType.VarChar, 25));
+                    cargador.Escalar("ALTER PROCEDURE [dbo].[VersionBD] @Version Varchar(25) = '' Output As Set @Version = NULL");
+                    Assert.Null(sql.EjecutarNonQueryConOutput<string>("Version", System.Data.SqlDbType.VarChar, 25));
+                }
             }
         }
     }

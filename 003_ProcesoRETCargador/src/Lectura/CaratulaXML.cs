@@ -158,9 +158,12 @@ namespace ProcesoRETCargador.Lectura
                 // in the parent's table and its grandchildren are not visited.
                 foreach (XmlNode Hijo in Nodo.ChildNodes)
                 {
+                    // Text and comment nodes have no attributes and give no row.
+                    if (Hijo.NodeType != XmlNodeType.Element)
+                    {
+                        continue;
+                    }
                     pqtCampos = new List<Campo>();
-                    // Hijo.Attributes is null for text or comment nodes, which makes this loop
-                    // throw.
                     foreach (XmlAttribute Atributo in Hijo.Attributes)
                     {
                         //hago el chequeo de la existencia del campo

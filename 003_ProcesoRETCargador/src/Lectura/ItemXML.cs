@@ -125,6 +125,11 @@ namespace ProcesoRETCargador.Lectura
                 // does not go deeper.
                 foreach (XmlNode Hijo in Nodo.ChildNodes)
                 {
+                    // Text and comment nodes have no attributes and give no row.
+                    if (Hijo.NodeType != XmlNodeType.Element)
+                    {
+                        continue;
+                    }
                     pqtCampos = new List<Campo>();
                     foreach (XmlAttribute Atributo in Hijo.Attributes)
                     {
