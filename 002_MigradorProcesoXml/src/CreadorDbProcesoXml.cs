@@ -67,7 +67,7 @@ namespace MigradorProcesoXml
 
                 // The rename fails when no PROCESOXML database exists, and that failure is
                 // swallowed so the scripts still run. Any other failure here, such as open
-                // connections to PROCESOXML, is swallowed the same way.
+                // connections to PROCESOXML, stops the creation.
                 try
                 {
                     using (SqlCommand command = conexion.CreateCommand())
@@ -81,7 +81,14 @@ namespace MigradorProcesoXml
                 catch (Exception)
                 {
                     // Si llamaron a este método asumimos que no se hizo backup del procesoxml y eliminaron la base de datos.
-                    ;
+                    using (SqlCommand command = conexion.CreateCommand())
+                    {
+                        command.CommandText = "select DB_ID('PROCESOXML')";
+                        if (command.ExecuteScalar() != DBNull.Value)
+                        {
+                            throw;
+                        }
+                    }
                 }
 
                 // Files run in the listed order because each script depends on objects made by the

@@ -74,11 +74,21 @@ namespace MigradorProcesoXml
             
             MigradorProcesoXml migrador = new MigradorProcesoXml(listBox1, progressBar1, this);
 
-            // Only exceptions thrown while starting the thread are caught here; exceptions thrown
-            // later inside Migrar occur on the worker thread and never reach this handler.
+            // Exceptions thrown while starting the thread are caught here; those thrown later inside
+            // Migrar are caught on the worker thread and handed to the UI thread.
             try
             {
-                Thread thread = new Thread(migrador.Migrar);
+                Thread thread = new Thread(() =>
+                {
+                    try
+                    {
+                        migrador.Migrar();
+                    }
+                    catch (Exception exMigrar)
+                    {
+                        this.BeginInvoke((Action)(() => this.CambiarEstadoError(estadoAnterior, exMigrar)));
+                    }
+                });
                 thread.Start();
             }
             catch (Exception ex)
@@ -113,7 +123,17 @@ namespace MigradorProcesoXml
 
             try
             {
-                Thread thread = new Thread(creador.CrearDb);
+                Thread thread = new Thread(() =>
+                {
+                    try
+                    {
+                        creador.CrearDb();
+                    }
+                    catch (Exception exCrear)
+                    {
+                        this.BeginInvoke((Action)(() => CambiarEstadoError(Estado.NoIniciado, exCrear)));
+                    }
+                });
                 thread.Start();
             }
             catch (Exception ex)
@@ -161,8 +181,8 @@ namespace MigradorProcesoXml
         }
 
         /// <summary>
-        /// Treats migration as done when both parts are at least 3 and 1. "3.01" passes, and "3.00"
-        /// fails because its minor part is 0.
+        /// Treats migration as done from version 3.01 on. "3.01" and "4.00" pass, and "3.00" fails
+        /// because its minor part is 0.
         /// </summary>
         private bool ProcesoXmlYaFueMigrado()
         {
@@ -184,7 +204,7 @@ namespace MigradorProcesoXml
                     // the version the migrator writes.
                     int rev = int.Parse(version.Substring(version.IndexOf('.') + 1));
 
-                    return revision >= 3 && rev >= 1;
+                    return revision > 3 || (revision == 3 && rev >= 1);
                 }
             }
 

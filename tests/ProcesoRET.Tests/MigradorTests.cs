@@ -1,6 +1,7 @@
 using System;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -66,6 +67,19 @@ namespace ProcesoRET.Tests
                 Thread.Sleep(20);
             }
             Assert.Equal(Texto, mensaje.Text);
+        }
+
+        /// <summary>
+        /// Espera el texto del error, cerrando el cuadro de mensaje que lo acompaña.
+        /// </summary>
+        private static void EsperarError(Form1 form, string Texto)
+        {
+            using (System.Windows.Forms.Timer cerrar = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                cerrar.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f != form).ToList().ForEach(f => f.Close());
+                cerrar.Start();
+                EsperarMensaje(form, Texto);
+            }
         }
 
         private static void AssertEstado(Form1 form, bool CrearHabilitado, bool MigrarHabilitado, string TextoMigrar)
@@ -136,6 +150,22 @@ namespace ProcesoRET.Tests
         }
 
         [Fact]
+        public void UnErrorAlCrearLaBaseSeMuestraEnLaVentana()
+        {
+            using (ServidorPrueba servidor = new ServidorPrueba(ServidorPrueba.BaseAnterior))
+            {
+                servidor.Apuntar();
+                servidor.Escalar("CREATE DATABASE PROCESOXML_NUEVO", "master");
+                EnVentana(form =>
+                {
+                    Control<Button>(form, "botonCrearDb").PerformClick();
+                    EsperarError(form, "Hubo un error al crear la base de datos.");
+                    AssertEstado(form, true, false, "Iniciar Migración");
+                });
+            }
+        }
+
+        [Fact]
         public void UnSpMigrarQueFallaDejaLaVersionEn300()
         {
             using (ServidorPrueba servidor = new ServidorPrueba(ServidorPrueba.BaseAnterior))
@@ -143,6 +173,12 @@ namespace ProcesoRET.Tests
                 servidor.Apuntar();
                 new CreadorDbProcesoXml(new ProgressBar(), null).CrearDb();
                 servidor.Escalar("CREATE PROCEDURE sp_MigrarZZFalla AS INSERT INTO TablaQueNoExiste (A) VALUES (1)");
+                EnVentana(form =>
+                {
+                    Control<Button>(form, "botonMigrar").PerformClick();
+                    EsperarError(form, "Hubo un error al migrar los datos. Los cambios no se aplicaron.");
+                    AssertEstado(form, false, true, "Iniciar Migración");
+                });
                 MigradorProcesoXml.MigradorProcesoXml migrador = new MigradorProcesoXml.MigradorProcesoXml(new ListBox(), new ProgressBar(), null);
                 Assert.Throws<SqlException>(() => migrador.Migrar());
                 Assert.Equal("3.00", servidor.Version());
