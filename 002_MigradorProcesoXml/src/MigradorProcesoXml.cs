@@ -91,8 +91,8 @@ namespace MigradorProcesoXml
                 }
             } // using TransactionScope transactionScope
 
-            // The form is told only on success; an exception thrown earlier goes to the form's
-            // handler on the worker thread.
+            // The form is told only on success; an exception thrown earlier goes to the caller,
+            // which in the form is the worker thread's handler.
             if (form != null)
             {
                 if (form.InvokeRequired)
