@@ -127,24 +127,24 @@ namespace MigradorProcesoXml
         /// </summary>
         private void EjecutarScript(string nombreArchivo, SqlConnection conexion)
         {
-            var command = "";
+            var textoScript = "";
 
             using (FileStream file = System.IO.File.OpenRead(@"Scripts\" + nombreArchivo + ".sql"))
             {
                 StreamReader reader = new StreamReader(file);
-                command = reader.ReadToEnd();
+                textoScript = reader.ReadToEnd();
             }
 
             // The "GO" separator is not T-SQL, so the text is split on every line that starts with
             // "GO", in any case. A line that merely begins with those letters, such as "GOTO", is
             // split as well.
             Regex regex = new Regex("^GO", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-            string[] subCommands = regex.Split(command);
+            string[] subComandos = regex.Split(textoScript);
 
             using (SqlCommand comando = conexion.CreateCommand())
             {
                 comando.Connection = conexion;
-                foreach (var subComando in subCommands)
+                foreach (var subComando in subComandos)
                 {
                     // An empty piece, for example before a leading "GO", is skipped, but a piece
                     // holding only whitespace is still sent to the server.

@@ -17,31 +17,31 @@ namespace MigradorProcesoXml
 
         private void InitializeComponent()
         {
-            this.panel1 = new System.Windows.Forms.Panel();
+            this.panelPrincipal = new System.Windows.Forms.Panel();
             this.botonCrearDb = new System.Windows.Forms.Button();
-            this.progressBar1 = new System.Windows.Forms.ProgressBar();
+            this.barraProgreso = new System.Windows.Forms.ProgressBar();
             this.mensaje = new System.Windows.Forms.Label();
             this.titulo = new System.Windows.Forms.Label();
             this.botonMigrar = new System.Windows.Forms.Button();
-            this.listBox1 = new System.Windows.Forms.ListBox();
-            this.panel1.SuspendLayout();
+            this.listaProcedimientos = new System.Windows.Forms.ListBox();
+            this.panelPrincipal.SuspendLayout();
             this.SuspendLayout();
             // 
-            // panel1
+            // panelPrincipal
             // 
-            this.panel1.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom)
+            this.panelPrincipal.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom)
             | System.Windows.Forms.AnchorStyles.Left)
             | System.Windows.Forms.AnchorStyles.Right)));
-            this.panel1.Controls.Add(this.botonCrearDb);
-            this.panel1.Controls.Add(this.progressBar1);
-            this.panel1.Controls.Add(this.mensaje);
-            this.panel1.Controls.Add(this.titulo);
-            this.panel1.Controls.Add(this.botonMigrar);
-            this.panel1.Controls.Add(this.listBox1);
-            this.panel1.Location = new System.Drawing.Point(15, 15);
-            this.panel1.Name = "panel1";
-            this.panel1.Size = new System.Drawing.Size(330, 340);
-            this.panel1.TabIndex = 0;
+            this.panelPrincipal.Controls.Add(this.botonCrearDb);
+            this.panelPrincipal.Controls.Add(this.barraProgreso);
+            this.panelPrincipal.Controls.Add(this.mensaje);
+            this.panelPrincipal.Controls.Add(this.titulo);
+            this.panelPrincipal.Controls.Add(this.botonMigrar);
+            this.panelPrincipal.Controls.Add(this.listaProcedimientos);
+            this.panelPrincipal.Location = new System.Drawing.Point(15, 15);
+            this.panelPrincipal.Name = "panelPrincipal";
+            this.panelPrincipal.Size = new System.Drawing.Size(330, 340);
+            this.panelPrincipal.TabIndex = 0;
             // 
             // botonCrearDb
             // 
@@ -53,12 +53,12 @@ namespace MigradorProcesoXml
             this.botonCrearDb.UseVisualStyleBackColor = true;
             this.botonCrearDb.Click += new System.EventHandler(this.botonCrearDb_Click);
             // 
-            // progressBar1
+            // barraProgreso
             // 
-            this.progressBar1.Location = new System.Drawing.Point(3, 229);
-            this.progressBar1.Name = "progressBar1";
-            this.progressBar1.Size = new System.Drawing.Size(321, 30);
-            this.progressBar1.TabIndex = 4;
+            this.barraProgreso.Location = new System.Drawing.Point(3, 229);
+            this.barraProgreso.Name = "barraProgreso";
+            this.barraProgreso.Size = new System.Drawing.Size(321, 30);
+            this.barraProgreso.TabIndex = 4;
             // 
             // mensaje
             // 
@@ -91,46 +91,46 @@ namespace MigradorProcesoXml
             this.botonMigrar.TabIndex = 1;
             this.botonMigrar.Text = "Iniciar Migración";
             this.botonMigrar.UseVisualStyleBackColor = true;
-            this.botonMigrar.Click += new System.EventHandler(this.button1_Click);
+            this.botonMigrar.Click += new System.EventHandler(this.botonMigrar_Click);
             // 
-            // listBox1
+            // listaProcedimientos
             // 
-            this.listBox1.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom)
+            this.listaProcedimientos.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom)
             | System.Windows.Forms.AnchorStyles.Left)
             | System.Windows.Forms.AnchorStyles.Right)));
-            this.listBox1.FormattingEnabled = true;
-            this.listBox1.ItemHeight = 15;
-            this.listBox1.Location = new System.Drawing.Point(2, 37);
-            this.listBox1.Name = "listBox1";
-            this.listBox1.Size = new System.Drawing.Size(322, 139);
-            this.listBox1.TabIndex = 0;
+            this.listaProcedimientos.FormattingEnabled = true;
+            this.listaProcedimientos.ItemHeight = 15;
+            this.listaProcedimientos.Location = new System.Drawing.Point(2, 37);
+            this.listaProcedimientos.Name = "listaProcedimientos";
+            this.listaProcedimientos.Size = new System.Drawing.Size(322, 139);
+            this.listaProcedimientos.TabIndex = 0;
             // 
             // Form1
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(7F, 15F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(359, 367);
-            this.Controls.Add(this.panel1);
+            this.Controls.Add(this.panelPrincipal);
             this.Font = new System.Drawing.Font("Segoe UI", 9F);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
             this.MaximizeBox = false;
             this.Name = "Form1";
             this.Text = "Migrar Proceso Xml";
             this.Load += new System.EventHandler(this.Form1_Load);
-            this.panel1.ResumeLayout(false);
-            this.panel1.PerformLayout();
+            this.panelPrincipal.ResumeLayout(false);
+            this.panelPrincipal.PerformLayout();
             this.ResumeLayout(false);
 
         }
 
         #endregion
 
-        private System.Windows.Forms.Panel panel1;
-        private System.Windows.Forms.ListBox listBox1;
+        private System.Windows.Forms.Panel panelPrincipal;
+        private System.Windows.Forms.ListBox listaProcedimientos;
         private System.Windows.Forms.Button botonMigrar;
         private System.Windows.Forms.Label titulo;
         private System.Windows.Forms.Label mensaje;
-        private System.Windows.Forms.ProgressBar progressBar1;
+        private System.Windows.Forms.ProgressBar barraProgreso;
         private System.Windows.Forms.Button botonCrearDb;
     }
 }

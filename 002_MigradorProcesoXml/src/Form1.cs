@@ -51,7 +51,7 @@ namespace MigradorProcesoXml
             }
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void botonMigrar_Click(object sender, EventArgs e)
         {
             // After migration the migrate button reads "Cerrar" and closes the application.
             if (estado == Estado.MigracionTerminada)
@@ -72,7 +72,7 @@ namespace MigradorProcesoXml
 
             this.CambiarEstado(Estado.MigracionEnProgreso);
             
-            MigradorProcesoXml migrador = new MigradorProcesoXml(listBox1, progressBar1, this);
+            MigradorProcesoXml migrador = new MigradorProcesoXml(listaProcedimientos, barraProgreso, this);
 
             // Exceptions thrown while starting the thread are caught here; those thrown later inside
             // Migrar are caught on the worker thread and handed to the UI thread.
@@ -119,7 +119,7 @@ namespace MigradorProcesoXml
 
             this.CambiarEstado(Estado.CreacionEnProgreso);
 
-            var creador = new CreadorDbProcesoXml(progressBar1, this);
+            var creador = new CreadorDbProcesoXml(barraProgreso, this);
 
             try
             {
@@ -173,9 +173,9 @@ namespace MigradorProcesoXml
                     reader.Read();
                     string version = reader["Version"].ToString();
                     // Expects a "major.minor" string; a value without a dot makes Substring throw.
-                    int revision = int.Parse(version.Substring(0, version.IndexOf('.')));
+                    int versionMayor = int.Parse(version.Substring(0, version.IndexOf('.')));
 
-                    return revision >= 3;
+                    return versionMayor >= 3;
                 }
             }
         }
@@ -199,12 +199,12 @@ namespace MigradorProcesoXml
                 {
                     reader.Read();
                     string version = reader["Version"].ToString();
-                    int revision = int.Parse(version.Substring(0, version.IndexOf('.')));
+                    int versionMayor = int.Parse(version.Substring(0, version.IndexOf('.')));
                     // The minor part is parsed as an integer, so "3.01" yields 1, which matches
                     // the version the migrator writes.
-                    int rev = int.Parse(version.Substring(version.IndexOf('.') + 1));
+                    int versionMenor = int.Parse(version.Substring(version.IndexOf('.') + 1));
 
-                    return revision > 3 || (revision == 3 && rev >= 1);
+                    return versionMayor > 3 || (versionMayor == 3 && versionMenor >= 1);
                 }
             }
 
@@ -288,7 +288,7 @@ namespace MigradorProcesoXml
 
             this.CambiarEstado(estadoAnterior);
 
-            progressBar1.Value = 0;
+            barraProgreso.Value = 0;
             mensaje.Visible = true;
             mensaje.ForeColor = Color.Red;
             mensaje.Font = new Font(mensaje.Font, FontStyle.Bold);

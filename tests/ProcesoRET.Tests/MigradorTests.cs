@@ -100,7 +100,7 @@ namespace ProcesoRET.Tests
                     AssertEstado(form, true, false, "Iniciar Migración");
                     Control<Button>(form, "botonCrearDb").PerformClick();
                     EsperarMensaje(form, "Se terminó la creación de la base de datos exitosamente");
-                    Assert.Equal(5, Control<ProgressBar>(form, "progressBar1").Value);
+                    Assert.Equal(5, Control<ProgressBar>(form, "barraProgreso").Value);
                     AssertEstado(form, false, true, "Iniciar Migración");
                 });
                 Assert.Equal("3.00", servidor.Version());
@@ -120,7 +120,7 @@ namespace ProcesoRET.Tests
                 {
                     Control<Button>(form, "botonMigrar").PerformClick();
                     EsperarMensaje(form, "Se terminó la migración exitosamente");
-                    Assert.Equal(6, Control<ListBox>(form, "listBox1").Items.Count);
+                    Assert.Equal(6, Control<ListBox>(form, "listaProcedimientos").Items.Count);
                     AssertEstado(form, false, true, "Cerrar");
                 });
                 Assert.Equal("3.01", servidor.Version());
