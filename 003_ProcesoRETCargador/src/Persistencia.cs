@@ -148,12 +148,12 @@ namespace ProcesoRETCargador
                 {
                     // SingleOrDefault throws if the list holds more than one DESPACHO field. That
                     // exception is caught below and written to the error table.
-                    Campo destinoRef = Campos.SingleOrDefault(c => c.Nombre == "DESPACHO");
+                    Campo campoDespacho = Campos.SingleOrDefault(c => c.Nombre == "DESPACHO");
                     // A cover-sheet record without a DESPACHO field is neither inserted nor
                     // updated, and no error is logged.
-                    if (destinoRef != null)
+                    if (campoDespacho != null)
                     {
-                        if (Estructura.getInstancia.ExisteCaratula(destinoRef.Valor, ConnectionString))
+                        if (Estructura.getInstancia.ExisteCaratula(campoDespacho.Valor, ConnectionString))
                         {
                             ActualizarCaratula(NombreTabla, Campos, ConnectionString);
                         }
@@ -163,7 +163,7 @@ namespace ProcesoRETCargador
                             // SIMUP company data is copied into the cover sheet only when the
                             // cover sheet is first inserted. The update branch above leaves those
                             // columns as they are.
-                            CargarDatosSimup(destinoRef.Valor, ConnectionString);
+                            CargarDatosSimup(campoDespacho.Valor, ConnectionString);
                         }
                     }
                 }
@@ -175,7 +175,6 @@ namespace ProcesoRETCargador
             catch (Exception e) {
                 Estructura.getInstancia.LimpiarMemoria();
                 Estructura.getInstancia.CrearTablaErrores(ConnectionString);
-                BaseDatos.clsSQL objSQL = new BaseDatos.clsSQL(ConnectionString);
                 
                 using (SqlManager objSql = new SqlManager(ConnectionString))
                 {
@@ -239,15 +238,15 @@ namespace ProcesoRETCargador
 
             String cNombreCampos = "(";
             String cValorCampos = "(";
-            Boolean Inicio = true;
+            Boolean primerCampo = true;
             foreach (Campo camp in Campos) {
-                if (Inicio) {
+                if (primerCampo) {
                     cNombreCampos += DelimitarNombre(camp.Nombre);                                                          
                     // Each value is formatted by TiposDato according to the column name. Names and
                     // values are added in the same order, so the two lists line up position by
                     // position.
                     cValorCampos += TiposDato.getInstancia.getValorSegunTipo(camp.Nombre, camp.Valor);                   
-                    Inicio = false;
+                    primerCampo = false;
                 }
                 else{
                     cNombreCampos += "," + DelimitarNombre(camp.Nombre);
@@ -274,15 +273,15 @@ namespace ProcesoRETCargador
 
             String Despacho = "";
             string campos = "";
-            Boolean Inicio = true;
+            Boolean primerCampo = true;
             foreach(Campo camp in Campos){
                 if (camp.Nombre == "DESPACHO") {
                     Despacho = camp.Valor;
                 }
 
-                if (Inicio)
+                if (primerCampo)
                 {
-                    Inicio = false;
+                    primerCampo = false;
                 }
                 else {
                     campos += ",";
@@ -428,7 +427,6 @@ namespace ProcesoRETCargador
                 {
                     DateTime Ahora = DateTime.Now;
                     String Fecha = Ahora.ToString("s", CultureInfo.InvariantCulture);
-                    String tabla = Estructura.getInstancia.TablaItemsPendientes;
                     objSql.CommandText = "Insert into " + Estructura.getInstancia.TablaItemsPendientes + " (Nombre,Hash,Ruta,FechaCarga) values (@Nombre,@Hash,@Ruta,@F)";
                     objSql.AgregarParametro("Nombre", Nombre);
                     objSql.AgregarParametro("Hash", Hash);
@@ -710,7 +708,7 @@ namespace ProcesoRETCargador
                {
                     foreach (FileInfo Archivo in listaFiles) { 
                        String[] separadores = Archivo.Name.Split('_');
-                       int sec = int.Parse(separadores[0].ToString());
+                       int sec = int.Parse(separadores[0]);
                         if (inicio == sec) {
                             using (StreamReader objStreamReader = new StreamReader(Archivo.FullName))
                             {
@@ -806,9 +804,9 @@ namespace ProcesoRETCargador
                         command.Transaction = tran;
                         command.CommandText = "Insert Into " + Estructura.getInstancia.TablaSimUpCuit +
                         " (CuitDespachante,CuitImpoExpo,NombreImpoExpo,Despacho,[TimeStamp]) values(@CuitDespachante,@CuitImpoExpo,@NombreImpoExpo,@Despacho,@Timestamp)";
-                        command.Parameters.AddWithValue("@CuitDespachante", simup.insertarCuitDespachante);
-                        command.Parameters.AddWithValue("@CuitImpoExpo", simup.insertarCuitImpoExpo);
-                        command.Parameters.AddWithValue("@NombreImpoExpo", simup.insertarNombreImpoExpo);
+                        command.Parameters.AddWithValue("@CuitDespachante", simup.CuitDespachante);
+                        command.Parameters.AddWithValue("@CuitImpoExpo", simup.CuitImpoExpo);
+                        command.Parameters.AddWithValue("@NombreImpoExpo", simup.NombreImpoExpo);
                         command.Parameters.AddWithValue("@Despacho", nroDespacho);
                         // The timestamp is written as a 14-digit string built from the current
                         // local time.
@@ -816,16 +814,16 @@ namespace ProcesoRETCargador
                         command.ExecuteNonQuery();
                     }
 
-                    using (SqlCommand command1 = new SqlCommand())
+                    using (SqlCommand command = new SqlCommand())
                     {
-                        command1.Connection = conn;
-                        command1.Transaction = tran;
-                        command1.CommandText = "UPDATE " + Estructura.getInstancia.TablaCaratula + " SET CUIT_DESPACHANTE=@CuitDespachante,CUIT_IMPO_EXPO=@CuitImpoExpo,NOMBRE_IMPO_EXPO=@NombreImpoExpo WHERE DESPACHO=@Despacho";
-                        command1.Parameters.AddWithValue("@CuitDespachante", simup.insertarCuitDespachante);
-                        command1.Parameters.AddWithValue("@CuitImpoExpo", simup.insertarCuitImpoExpo);
-                        command1.Parameters.AddWithValue("@NombreImpoExpo", simup.insertarNombreImpoExpo);
-                        command1.Parameters.AddWithValue("@Despacho", nroDespacho);
-                        command1.ExecuteNonQuery();
+                        command.Connection = conn;
+                        command.Transaction = tran;
+                        command.CommandText = "UPDATE " + Estructura.getInstancia.TablaCaratula + " SET CUIT_DESPACHANTE=@CuitDespachante,CUIT_IMPO_EXPO=@CuitImpoExpo,NOMBRE_IMPO_EXPO=@NombreImpoExpo WHERE DESPACHO=@Despacho";
+                        command.Parameters.AddWithValue("@CuitDespachante", simup.CuitDespachante);
+                        command.Parameters.AddWithValue("@CuitImpoExpo", simup.CuitImpoExpo);
+                        command.Parameters.AddWithValue("@NombreImpoExpo", simup.NombreImpoExpo);
+                        command.Parameters.AddWithValue("@Despacho", nroDespacho);
+                        command.ExecuteNonQuery();
                     }
 
                     // Commit is reached only after both commands succeed.
@@ -843,11 +841,11 @@ namespace ProcesoRETCargador
             String CuitImpoExpo = registro[5];
             String Despadu = registro[6];
 
-            DateTime aux;
+            DateTime fecha;
             //FECHA DEL ESTADO
-            aux = (DateTime)DateTime.Parse(registro[7], new CultureInfo("es-AR"));
-            aux = aux.AddHours(9);
-            String fechaCambioEstado = aux.ToString("s", CultureInfo.InvariantCulture);
+            fecha = DateTime.Parse(registro[7], new CultureInfo("es-AR"));
+            fecha = fecha.AddHours(9);
+            String fechaOficializado = fecha.ToString("s", CultureInfo.InvariantCulture);
 
             //OBTENGO SOLO EL NOMBRE DEL ARCHIVO SIN LA EXTENCION .txt
             String NombreArchivo = Path.GetFileNameWithoutExtension(Archivo.FullName);
@@ -865,7 +863,7 @@ namespace ProcesoRETCargador
                 objSql.AgregarParametro("NombreArchivo", NombreArchivo);
                 objSql.AgregarParametro("CuitImpoExpo", CuitImpoExpo);
                 objSql.AgregarParametro("Despadu", Despadu);
-                objSql.AgregarParametro("FechaOficializado", fechaCambioEstado);
+                objSql.AgregarParametro("FechaOficializado", fechaOficializado);
                 objSql.EjecutarNonQuery();
             }
         }
@@ -875,20 +873,19 @@ namespace ProcesoRETCargador
 
             //SACO LA EXTENCION PARA QUEDARME SOLO CON EL NOMBRE DEL ARCHIVO
             string NombreArchivo = Path.GetFileNameWithoutExtension(Archivo.FullName);
-            DateTime fecha2;
-            string formato;
+            DateTime fecha;
 
 
 
             //FECHA OFICIALIZACION
-            fecha2 = (DateTime)DateTime.Parse(registro[1], new CultureInfo("es-AR"));
-            fecha2 = fecha2.AddHours(9);
-            String FechaOficializado = fecha2.ToString(formato = "yyyyMMdd", CultureInfo.InvariantCulture);
+            fecha = DateTime.Parse(registro[1], new CultureInfo("es-AR"));
+            fecha = fecha.AddHours(9);
+            String FechaOficializado = fecha.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
 
             //FECHA VENCIMIENTO
-            fecha2 = (DateTime)DateTime.Parse(registro[2], new CultureInfo("es-AR"));
-            fecha2 = fecha2.AddHours(9);
-            String FechaVencimiento = fecha2.ToString(formato= "yyyyMMdd", CultureInfo.InvariantCulture);
+            fecha = DateTime.Parse(registro[2], new CultureInfo("es-AR"));
+            fecha = fecha.AddHours(9);
+            String FechaVencimiento = fecha.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
 
 
 
@@ -898,7 +895,7 @@ namespace ProcesoRETCargador
                 objSql.AgregarParametro("NroOfic", registro[0]);
                 objSql.AgregarParametro("FechaOfic", FechaOficializado);
                 objSql.AgregarParametro("FechaVenc",FechaVencimiento);
-                objSql.AgregarParametro("Archivo", Path.GetFileNameWithoutExtension(Archivo.FullName));
+                objSql.AgregarParametro("Archivo", NombreArchivo);
                 objSql.EjecutarNonQuery();
             }
         }

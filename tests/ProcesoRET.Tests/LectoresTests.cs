@@ -60,9 +60,9 @@ namespace ProcesoRET.Tests
         public void ArchivoSimupLeeLosCuitYElNombreYRechazaUnCuitQueNoEsNumero()
         {
             ArchivoSIMUP simup = ArchivoSIMUP.LeerSIMUP(Rutas.ArchivoNuevo(carpeta, "21001IC04000123K.SIMUP", "20111111112", "30222222223", "O'Brien SA", "sobra"));
-            Assert.Equal("20111111112", simup.insertarCuitDespachante);
-            Assert.Equal("30222222223", simup.insertarCuitImpoExpo);
-            Assert.Equal("O`Brien SA", simup.insertarNombreImpoExpo);
+            Assert.Equal("20111111112", simup.CuitDespachante);
+            Assert.Equal("30222222223", simup.CuitImpoExpo);
+            Assert.Equal("O`Brien SA", simup.NombreImpoExpo);
 
             Exception error = Assert.Throws<Exception>(() => ArchivoSIMUP.LeerSIMUP(Rutas.ArchivoNuevo(carpeta, "21001IC04000124L.SIMUP", "20111111112", "30-22222222-3", "Nombre")));
             Assert.Contains("Cuit Impo Expo", error.Message);

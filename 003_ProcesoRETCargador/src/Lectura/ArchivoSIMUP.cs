@@ -8,9 +8,9 @@ namespace ProcesoRETCargador.Lectura
         private ArchivoSIMUP()
         { }
 
-        public string insertarCuitDespachante { get; private set; }
-        public string insertarCuitImpoExpo { get; private set; }
-        public string insertarNombreImpoExpo { get; private set; }
+        public string CuitDespachante { get; private set; }
+        public string CuitImpoExpo { get; private set; }
+        public string NombreImpoExpo { get; private set; }
 
         /// <summary>
         /// Only the first three lines are read: broker tax ID, importer or exporter tax ID, then
@@ -32,15 +32,15 @@ namespace ProcesoRETCargador.Lectura
                     switch (contLinea)
                     {
                         case 1:
-                            archivo.insertarCuitDespachante = line;
+                            archivo.CuitDespachante = line;
                             break;
                         case 2:
-                            archivo.insertarCuitImpoExpo = line;
+                            archivo.CuitImpoExpo = line;
                             break;
                         case 3:
                             // Single quotes in the name become backticks, so no single quote ever
                             // reaches the stored name.
-                            archivo.insertarNombreImpoExpo = line.Replace("'", "`");
+                            archivo.NombreImpoExpo = line.Replace("'", "`");
                             break;
                         default:
                             break;
@@ -48,16 +48,16 @@ namespace ProcesoRETCargador.Lectura
                 }
                 // Both tax IDs must parse as a long. Surrounding spaces, dashes or a value over 19
                 // digits make the file invalid.
-                if(String.IsNullOrEmpty(archivo.insertarCuitDespachante)  || !long.TryParse(archivo.insertarCuitDespachante, out info))
+                if(String.IsNullOrEmpty(archivo.CuitDespachante)  || !long.TryParse(archivo.CuitDespachante, out info))
                 {
                     throw new Exception("La informacion suministrada del Cuit Despachante, no es valida");
                 }
-                if (String.IsNullOrEmpty(archivo.insertarCuitImpoExpo) || !long.TryParse(archivo.insertarCuitImpoExpo, out info))
+                if (String.IsNullOrEmpty(archivo.CuitImpoExpo) || !long.TryParse(archivo.CuitImpoExpo, out info))
                 {
                     throw new Exception("La informacion suministrada del Cuit Impo Expo , no es valida");
                 }
                 // A file with fewer than three lines leaves this null and fails here.
-                if (String.IsNullOrEmpty(archivo.insertarNombreImpoExpo))
+                if (String.IsNullOrEmpty(archivo.NombreImpoExpo))
                 {
                     throw new Exception("No se encuentra el nombre del impo expo");
                 }

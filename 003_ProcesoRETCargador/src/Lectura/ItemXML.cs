@@ -46,7 +46,7 @@ namespace ProcesoRETCargador.Lectura
 
                     ProcesarNodo(
                         Archivo.ObtenerNodo("DESPACHO_ITEMS"),
-                        Ruta, ConnectionString, NombreArchivo.Substring(1, NombreArchivo.Length - 1), "");
+                        Ruta, ConnectionString, IDN_DESPACHO, "");
 
                     // Marks the cover complete only after all item rows have been inserted.
                     Persistencia.getInstancia.ActualizarEstadoCompletoCaratula(IDN_DESPACHO, ConnectionString);
@@ -155,9 +155,9 @@ namespace ProcesoRETCargador.Lectura
 
                     Persistencia.getInstancia.InsertarRegistro(NombreTabla, pqtCampos, ConnectionString);
 
-                    foreach (XmlNode hijo in Hijo.ChildNodes)
+                    foreach (XmlNode Nieto in Hijo.ChildNodes)
                     {
-                        ProcesarNodo(hijo, Ruta, ConnectionString, NroDespacho, NroItem);
+                        ProcesarNodo(Nieto, Ruta, ConnectionString, NroDespacho, NroItem);
                     }
 
                 }
