@@ -34,11 +34,8 @@ namespace ProcesoRETMain
                     return;
                 }
 
-                DateTime fechaBkp = DateTime.Now;
                 #region Inicializar BACKUP
                 Alpha.Util.Log.Logger.Info("Inicializando backup");
-
-                string path = fechaBkp.Day + "-" + fechaBkp.Month + "-" + fechaBkp.Year + "-" + fechaBkp.Hour + "-" + fechaBkp.Minute + "-" + fechaBkp.Second + "-" + fechaBkp.Millisecond;
 
                 #endregion
                 // Indexing throws if RutaCarpetaBackup is missing, and the outer catch logs the
@@ -71,10 +68,9 @@ namespace ProcesoRETMain
                 {
                     // Every appSettings key containing MONITOREAR, in any case, with a non-blank
                     // value adds one folder to scan.
-                    if (key.ToUpper().Contains("MONITOREAR") == true && !String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings[key].ToString().Trim()))
+                    if (key.ToUpper().Contains("MONITOREAR") && !String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings[key].ToString().Trim()))
                     {
-                        DirectoryInfo directorioTemp = new DirectoryInfo(System.Configuration.ConfigurationManager.AppSettings[key].ToString());
-                        lstCarpetasMonitorear.Add(directorioTemp);
+                        lstCarpetasMonitorear.Add(new DirectoryInfo(System.Configuration.ConfigurationManager.AppSettings[key]));
                     }
                 }
 
@@ -92,7 +88,7 @@ namespace ProcesoRETMain
                 DirectoryInfo dirErrores = null;
                 DirectoryInfo dirDescartados = null;
 
-                string hashAcumulado = "";
+                string hashArchivo = "";
                 DateTime inicioLectura = DateTime.Now;
                 foreach (DirectoryInfo dirMonitoreado in lstCarpetasMonitorear)
                 {
@@ -168,11 +164,9 @@ namespace ProcesoRETMain
                             {
                                 if (dirProcesados != null)
                                 {
-                                    // hashAcumulado is overwritten for each processed file, so it
-                                    // holds only this file's hash, not a running total. If hashing
-                                    // fails it is "", and the processed name then ends in a bare
-                                    // "-".
-                                    hashAcumulado = GetHash(fArchivo.FullName);
+                                    // If hashing fails hashArchivo is "", and the processed name
+                                    // then ends in a bare "-".
+                                    hashArchivo = GetHash(fArchivo.FullName);
                                     //backup
                                     fArchivo.CopyTo(Path.Combine(RutaCarpetaBackup, fArchivo.Name), true);
                                     if (!string.IsNullOrEmpty(RutaCarpetaBackup2))
@@ -181,7 +175,7 @@ namespace ProcesoRETMain
                                     }
                                     
                                     //fin backup
-                                    fArchivo.MoveTo(Path.Combine(dirProcesados.FullName, fArchivo.Name + "-" + hashAcumulado));
+                                    fArchivo.MoveTo(Path.Combine(dirProcesados.FullName, fArchivo.Name + "-" + hashArchivo));
                                 }
                                 DateTime finLeido = DateTime.Now;
                                 // inicioLectura is set when the file is read, so the time logged
@@ -190,7 +184,7 @@ namespace ProcesoRETMain
                                 TimeSpan diffLeido = (finLeido - inicioLectura);
                                 // Length is logged in both MB and KB. For example, 2,097,152 bytes
                                 // logs 2 MB and 2048 KB.
-                                ProcesoRETCargador.Persistencia.getInstancia.InsertarLogArchivos(fArchivo.Name, hashAcumulado, double.Parse(fArchivo.Length.ToString()) / 1024 / 1024, double.Parse(fArchivo.Length.ToString()) / 1024, diffLeido.TotalMinutes, diffLeido.TotalSeconds, ConnectionString);
+                                ProcesoRETCargador.Persistencia.getInstancia.InsertarLogArchivos(fArchivo.Name, hashArchivo, fArchivo.Length / 1024.0 / 1024, fArchivo.Length / 1024.0, diffLeido.TotalMinutes, diffLeido.TotalSeconds, ConnectionString);
                             }
                             else if (descartado)
                             {
@@ -220,8 +214,8 @@ namespace ProcesoRETMain
 
                             // The hash is taken after the move attempt, so FullName is the file's
                             // current location, wherever it ended up.
-                            hashAcumulado = GetHash(fArchivo.FullName);
-                            ProcesoRETCargador.Persistencia.getInstancia.InsertarArchivoError(fArchivo.Name, hashAcumulado, ex.Message, "", fArchivo.FullName, ConnectionString);
+                            hashArchivo = GetHash(fArchivo.FullName);
+                            ProcesoRETCargador.Persistencia.getInstancia.InsertarArchivoError(fArchivo.Name, hashArchivo, ex.Message, "", fArchivo.FullName, ConnectionString);
                             Alpha.Util.Log.Logger.Error("ERROR AL LEER ARCHIVO", ex);
                         }
                         finally
